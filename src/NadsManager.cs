@@ -15,7 +15,7 @@ namespace Template
   {
   	// Attributes: Data
 	////////////////////////////////////////////////
-  	private const string BaseUrl = "https://service.example";
+  	private static readonly string BaseUrl = Environment.GetEnvironmentVariable("NADS_BASE_URL") ?? "https://service.example";
 
     private const string NadsKey = "NADSv2";
     private const string PlayerIdKey = "PlayerID";

@@ -300,6 +300,7 @@ namespace Template
                     onStoreOpened = url =>
                     {
                         webView.onStoreOpened -= onStoreOpened;
+                        waitForDeepLink = true;
                         AnalyticsManager.LogPromotion(TemplateAnalyticsManager.PromotionState.Clicked, title, assetId);
                     };
 

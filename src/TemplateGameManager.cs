@@ -1,0 +1,8 @@
+using NeonPlay;
+
+namespace Template
+{
+    public sealed class TemplateGameManager : Manager
+    {
+    }
+}
