@@ -62,7 +62,7 @@ public static class Program
         }
 
         Console.WriteLine("Streak days: " + nads.StreakDays);
-        Console.WriteLine("Text for Close: " + initialiser.AcquireManager<TemplateDataManager>().ConvertLocalisationText("Close"));
+        Console.WriteLine("Text for close: " + initialiser.AcquireManager<TemplateDataManager>().ConvertLocalisationText("close"));
     }
 
     private static void Wait(Func<bool> done, double seconds)
