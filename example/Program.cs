@@ -17,7 +17,7 @@ public static class Program
         bool started = false;
         nads.StartSession(args.Length > 0 ? args[0] : "", 1, () => started = true);
         Wait(() => started, 10);
-        Console.WriteLine("Session: started today " + nads.SessionStarted + ", ready " + nads.Ready);
+        Console.WriteLine("Session started: " + nads.SessionStarted + ", ready: " + nads.Ready);
 
         NadsManager.StartResponse.Game[] games = null;
         nads.GetGames(list => games = list);
