@@ -21,11 +21,8 @@ namespace UnityEngine
 
     public sealed class GameObject
     {
-        public readonly string name;
-
         public GameObject(string name)
         {
-            this.name = name;
         }
 
         // As a scene load does: creates the component and delivers its Awake.
