@@ -53,13 +53,10 @@ public static class Program
             Console.WriteLine("Advert closed: " + shown);
         }
 
-        // Scores go through today's session: on a later run the same day there is none to send them.
-        if (nads.SessionStarted)
-        {
-            nads.GameScore = nads.GameScore + 1;
-            Wait(() => false, 1);
-            Console.WriteLine("High score: " + nads.GameScore);
-        }
+        // Scores go through today's session: on a later run the same day they are kept here only.
+        nads.GameScore = nads.GameScore + 1;
+        Wait(() => false, 1);
+        Console.WriteLine("High score: " + nads.GameScore);
 
         Console.WriteLine("Streak days: " + nads.StreakDays);
         Console.WriteLine("Text for close: " + initialiser.AcquireManager<TemplateDataManager>().ConvertLocalisationText("close"));

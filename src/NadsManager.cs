@@ -179,7 +179,7 @@ namespace Template
             DateTime streakStart;
             DateTime streakLastUpdated;
 
-            // If either date fails to parse, nothing is cached and the Value read below throws.
+            // If either date fails to parse, nothing is cached and the stored value is given.
             if(this.TryParseDate(this.startResponse.streakStart, out streakStart) && 
                this.TryParseDate( this.startResponse.streakLastUpdated, out streakLastUpdated ))
             {
@@ -198,7 +198,7 @@ namespace Template
           }
         }
 
-        return this.cachedStreakDays.Value;
+        return this.cachedStreakDays ?? PlayerPrefs.GetInt(NadsStreakDaysKey);
       }
     }
 	// 
@@ -266,7 +266,7 @@ namespace Template
           {
             onComplete();
           }
-        });
+        }, onComplete);
       }
       else
       {
@@ -337,7 +337,7 @@ namespace Template
         this.promotionList = promoArray;
     }
 
-    private void SendStart( Action onComplete )   
+    private void SendStart( Action onComplete, Action onFailed )   
     {
       this.SendRequest<StartResponse>
       ( 
@@ -359,6 +359,22 @@ namespace Template
           }
 
           if(this.Ready && this.readyEvent != null)
+          {
+            this.readyEvent();
+          }
+        },
+        () =>
+        {
+          // A failed start ends the session, so it can be tried again; readyEvent still fires, with
+          // Ready false, so the requests queued for it are answered from what is stored.
+          this.client = null;
+
+          if(onFailed != null)
+          {
+            onFailed();
+          }
+
+          if(this.readyEvent != null)
           {
             this.readyEvent();
           }
@@ -489,8 +505,7 @@ namespace Template
         Action onReady = null;
           onReady = () => 
           {
-            // The retry drops onFailed, so after a deferred wait a missing list calls nothing.
-            this.GetPromotionList( onComplete );
+            this.GetPromotionList( onComplete, onFailed );
 
             this.readyEvent -= onReady;
           };
@@ -540,8 +555,12 @@ namespace Template
         }
 
         // The score is sent before the local model is updated, and the local high score changes
-        // even if the request later fails.
-        this.SendScore(value);
+        // even if the request later fails. Without a session in this run there is no client to
+        // send it, and it is kept here only.
+        if(this.SessionStarted)
+        {
+          this.SendScore(value);
+        }
 
         if(this.currentGameModel == null)
         {
@@ -615,7 +634,7 @@ namespace Template
         );
     }
 
-    private void SendRequest<TData>( string resource, RestManager.RequestMethod method, object body = null, Action<TData> onSuccess = null ) where TData : new()
+    private void SendRequest<TData>( string resource, RestManager.RequestMethod method, object body = null, Action<TData> onSuccess = null, Action onFailed = null ) where TData : new()
     {
       RestManager.IRequest request = this.CreateRequest( resource, method, body );
       request.Send<TData>
@@ -632,17 +651,27 @@ namespace Template
             else
             {
               this.HandleRequestError( resource, response );
+
+              if(onFailed != null)
+              {
+                onFailed();
+              }
             }
           },
           () => 
           {
-
+            if(onFailed != null)
+            {
+              onFailed();
+            }
           }
         );
     }
 
     private void HandleRequestError( string resource, RestManager.IResponse response )
     {
+      NeonPlay.Debug.LogError(resource + " failed: " + response.Status + " " + response.Error);
+
       switch (response.Status)
       {
         case RestManager.ResponseStatus.Error:

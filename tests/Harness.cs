@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using NadsService;
 using Template;
 using UnityEngine;
@@ -19,6 +20,7 @@ namespace Tests
     {
         public const string ApiKey = "template-key";
         public const string StreakDevice = "streak-device";
+        public const string NoStreakDevice = "no-streak-device";
 
         public static readonly string BaseUrl;
         /// <summary>"METHOD /path?query" and the request's headers.</summary>
@@ -38,6 +40,16 @@ namespace Tests
                 await next();
                 var headers = context.Request.Headers.ToDictionary(header => header.Key, header => header.Value.ToString(), StringComparer.OrdinalIgnoreCase);
                 Answered.Enqueue(new KeyValuePair<string, Dictionary<string, string>>(context.Request.Method + " " + context.Request.Path + context.Request.QueryString, headers));
+            });
+            // A start from this device is answered without streak dates.
+            app.Use(async (context, next) =>
+            {
+                if (context.Request.Headers["X-Device-Id"] != NoStreakDevice)
+                {
+                    await next();
+                    return;
+                }
+                await context.Response.WriteAsJsonAsync(new { id = "no-streak-player", playerGameModels = new object[0], promo = new { } });
             });
             app.StartAsync().Wait();
             BaseUrl = app.Urls.First();

@@ -47,6 +47,20 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailedStartCompletesAnswersQueuedCallsAndCanBeTriedAgain()
+        {
+            var initialiser = Harness.Wake();
+            var nads = initialiser.AcquireManager<NadsManager>();
+            bool complete = false, failed = false;
+            nads.StartSession("wrong-key", 1, () => complete = true);
+            nads.GetPromotionList(list => Assert.Fail("none stored"), () => failed = true);
+
+            Harness.RunUntil(() => complete && failed);
+            Assert.False(nads.Ready || nads.SessionStarted);
+            Assert.True(Harness.StartSession(initialiser).Ready);
+        }
+
+        [Fact]
         public void GamesAnsweredWhenReadyAndFromStorageInALaterRun()
         {
             string folder = Harness.NewFolder();
@@ -100,6 +114,9 @@ namespace Tests
             Assert.Equal(PlayerPrefs.GetString("NADSv2_PlayerID"), score.Value["X-Player-Id"]);
             Assert.Throws<InvalidOperationException>(() => nads.GameScore = 7);
 
+            // A later run the same day starts no session: the score is kept here and not sent.
+            Harness.Wake(folder).AcquireManager<NadsManager>().GameScore = 9;
+
             // A later start of the same player (the day's start mark removed) returns the kept score.
             PlayerPrefs.SetInt("NADSv2_ConnectDay", 0);
             Assert.Equal(7, Harness.StartSession(Harness.Wake(folder)).GameScore);
@@ -113,6 +130,11 @@ namespace Tests
 
             Assert.Equal(2, Harness.StartSession(Harness.Wake(folder)).StreakDays);
             Assert.Equal(2, Harness.Wake(folder).AcquireManager<NadsManager>().StreakDays);
+
+            // A start response without streak dates gives the stored value.
+            File.WriteAllText(Path.Combine(folder, "device-id"), Harness.NoStreakDevice);
+            PlayerPrefs.SetInt("NADSv2_ConnectDay", 0);
+            Assert.Equal(2, Harness.StartSession(Harness.Wake(folder)).StreakDays);
         }
     }
 }
