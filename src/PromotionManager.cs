@@ -154,11 +154,9 @@ namespace Template
         {
             var readComplete = new Action<byte[]>(data =>
             {
-                // The template is read and written as ASCII, so any non-ASCII characters in it
-                // become '?'.
-                var dataString = System.Text.Encoding.ASCII.GetString(data);
+                var dataString = System.Text.Encoding.UTF8.GetString(data);
                 dataString = ParseHtml(dataString, assetPathMap, storeUrl);
-                var fileData = System.Text.Encoding.ASCII.GetBytes(dataString);
+                var fileData = System.Text.Encoding.UTF8.GetBytes(dataString);
 
                 var writeComplete = new DefaultAsynchronousOperation(() =>
                 {
@@ -254,7 +252,8 @@ namespace Template
 
         bool DisplayHtml(string title, Dictionary<NadsManager.AssetType, string> assetUrlMap, string assetId, string close, Action onComplete, RuntimeConfiguration.Orientation runtimeOrientation)
         {
-            // With no prepared page, completion runs at once so the caller is not left waiting.
+            // With no prepared page, or no web view to show it, completion runs at once so the caller
+            // is not left waiting.
             if (File.Exists(HtmlPath))
             {
                 string fileUrl = FilenameHelper.GetFileUrl(HtmlPath);
@@ -307,6 +306,10 @@ namespace Template
                     webView.onClosed += onClosed;
                     webView.onOpened += onOpened;
                     webView.onStoreOpened += onStoreOpened;
+                }
+                else
+                {
+                    onComplete();
                 }
             }
             else
