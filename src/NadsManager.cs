@@ -184,9 +184,9 @@ namespace Template
                this.TryParseDate( this.startResponse.streakLastUpdated, out streakLastUpdated ))
             {
               int startDay = this.GetDay(streakStart);
-              int todaysDay = this.GetDay(streakLastUpdated);
+              int lastUpdatedDay = this.GetDay(streakLastUpdated);
 
-              this.cachedStreakDays = todaysDay - startDay;
+              this.cachedStreakDays = lastUpdatedDay - startDay;
 
               PlayerPrefs.SetInt(NadsStreakDaysKey, this.cachedStreakDays.Value);
               PlayerPrefs.Save();
@@ -214,7 +214,7 @@ namespace Template
 
       // Replaces the process-wide certificate callback, which affects every ServicePointManager
       // connection in the app.
-      ServicePointManager.ServerCertificateValidationCallback = (RemoteCertificateValidationCallback) NadsManager.Validator;
+      ServicePointManager.ServerCertificateValidationCallback = NadsManager.Validator;
     }
 
     private bool TryParseDate(string dateString, out DateTime dateTime)
