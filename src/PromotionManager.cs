@@ -34,7 +34,7 @@ namespace Template
         private const float DeepLinkTimeout = 10f;
 
         FileManager fileManager;
-        NadsAssetManager imageManager;
+        NadsAssetManager assetManager;
 
         Action deepLinkAction;
 
@@ -56,7 +56,7 @@ namespace Template
             base.OnRegister();
 
             fileManager = Initialiser.AcquireManager<FileManager>();
-            imageManager = Initialiser.AcquireManager<NadsAssetManager>();
+            assetManager = Initialiser.AcquireManager<NadsAssetManager>();
         }
 
         //================================================================================
@@ -77,7 +77,7 @@ namespace Template
                 {
                     // Each download registers its own chain action, so the advert is built only
                     // after all of them complete.
-                    imageManager.DownloadAsset(url, filePath, chain.AddOperation());
+                    assetManager.DownloadAsset(url, filePath, chain.AddOperation());
                 }
             });
 
@@ -86,10 +86,8 @@ namespace Template
 
         private static string ConvertStoreUrl(string storeUrl, string deepLinkId, TemplateGameHelper.DeepLinkType deepLinkType)
         {
-            var originalUrl = storeUrl;
-
-            var uri = new Uri(originalUrl);
-            var convertedUrl = TemplateGameHelper.ConvertStoreUrl(originalUrl, deepLinkId, deepLinkType);
+            var uri = new Uri(storeUrl);
+            var convertedUrl = TemplateGameHelper.ConvertStoreUrl(storeUrl, deepLinkId, deepLinkType);
 
             // Deep links get the custom scheme so the page hands them to the app instead of a
             // browser.
@@ -184,7 +182,7 @@ namespace Template
         // Public methods
         //--------------------------------------------------------------------------------
 
-        public void CreateAdvert(Dictionary<NadsManager.AssetType, string> assetUrlMap, string assetId, string storeUrl, string deepLinkId, System.Action onComplete)
+        public void CreateAdvert(Dictionary<NadsManager.AssetType, string> assetUrlMap, string assetId, string storeUrl, string deepLinkId, Action onComplete)
         {
             string htmlUrl;
             if (assetUrlMap.TryGetValue(NadsManager.AssetType.Template, out htmlUrl))
